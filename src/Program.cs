@@ -163,6 +163,16 @@ namespace StreamStudioLight
         private static void StartBackendServer(string baseDir)
         {
             string exePath = EnsureEngineExecutable(baseDir);
+            // Tray objects belong to the UI thread, this one. Exited fires on a worker thread, so
+            // the handler posts its body here, where it runs once Application.Run pumps messages.
+            WindowsFormsSynchronizationContext uiContext = new WindowsFormsSynchronizationContext();
+            EventHandler engineExited = (s, e) => uiContext.Post(state => {
+                if (_trayIcon != null)
+                {
+                    _trayIcon.Visible = false;
+                    Application.Exit();
+                }
+            }, null);
             // A null path, meaning no executable was found or extracted, falls through to the node
             // fallback.
             if (!string.IsNullOrEmpty(exePath) && File.Exists(exePath))
@@ -191,16 +201,9 @@ namespace StreamStudioLight
                         _engineProcess.BeginOutputReadLine();
                         _engineProcess.BeginErrorReadLine();
                         _engineProcess.EnableRaisingEvents = true;
-                        // This fires on a worker thread. Before SetupTrayIcon runs, _trayIcon is
-                        // null, so an early engine exit does not end the app; the port wait in
-                        // Main then times out instead.
-                        _engineProcess.Exited += (s, e) => {
-                            if (_trayIcon != null)
-                            {
-                                _trayIcon.Visible = false;
-                                Application.Exit();
-                            }
-                        };
+                        // An engine that stops before the port opens never reaches the message
+                        // loop; the port wait in Main then times out instead.
+                        _engineProcess.Exited += engineExited;
                     }
                     return;
                 }
@@ -233,10 +236,11 @@ namespace StreamStudioLight
                     _engineProcess = Process.Start(psi);
                     if (_engineProcess != null)
                     {
-                        // Reading the lines drains the pipes here too. This branch has no Exited
-                        // handler, so a node exit leaves the tray and message loop running.
+                        // Reading the lines drains the pipes here too.
                         _engineProcess.BeginOutputReadLine();
                         _engineProcess.BeginErrorReadLine();
+                        _engineProcess.EnableRaisingEvents = true;
+                        _engineProcess.Exited += engineExited;
                     }
                 }
                 catch { }

@@ -7,7 +7,7 @@ using Xunit;
 
 namespace StreamStudioLight.Tests
 {
-    /// <summary>The launcher as built, started as a process: J1, J2 and J3.</summary>
+    /// <summary>The launcher as built, started as a process: J1, J2, J3 and J8.</summary>
     public class LauncherTests
     {
         private const string AppArgument = "--app=http://localhost:8088/";
@@ -92,6 +92,36 @@ namespace StreamStudioLight.Tests
 
                 Assert.True(app.Launcher.WaitForExit(10000), "launcher did not end");
                 Assert.False(AppFolder.PortOpen());
+            }
+        }
+
+        [Fact]
+        public void TheLauncherEndsWhenTheEngineStops()
+        {
+            using (var app = new AppFolder())
+            {
+                app.StartLauncher();
+                Assert.True(AppFolder.Until(() => app.Recorded.Contains(AppArgument)), "control panel not opened");
+
+                Process.GetProcessById(AppFolder.FindProcess(app.DataHome)).Kill();
+                Assert.True(app.Launcher.WaitForExit(10000), "launcher did not end");
+            }
+        }
+
+        [Fact]
+        public void TheLauncherEndsWhenTheNodeFallbackStops()
+        {
+            using (var app = new AppFolder())
+            {
+                app.BlockExtraction();
+                app.Shell("ln -s \"$(command -v node)\" node.exe");
+                File.WriteAllText(Path.Combine(app.Dir, "server.js"),
+                    "require('http').createServer((q, s) => s.end('node engine')).listen(8088, '127.0.0.1');\n");
+                app.StartLauncher();
+                Assert.True(AppFolder.Until(() => app.Recorded.Contains(AppArgument)), "control panel not opened");
+
+                Process.GetProcessById(AppFolder.FindProcess(Path.Combine(app.Dir, "server.js"))).Kill();
+                Assert.True(app.Launcher.WaitForExit(10000), "launcher did not end");
             }
         }
 
