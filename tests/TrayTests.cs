@@ -6,7 +6,7 @@ using Xunit;
 
 namespace StreamStudioLight.Tests
 {
-    /// <summary>The tray as SetupTrayIcon builds it, driven in-process: J9.</summary>
+    /// <summary>The tray as SetupTrayIcon builds it, driven in-process: J4 to J7 and J9.</summary>
     public class TrayTests : IDisposable
     {
         private readonly AppFolder _app = new AppFolder();
@@ -30,6 +30,41 @@ namespace StreamStudioLight.Tests
         private void Click(int item)
         {
             _tray.ContextMenu.MenuItems[item].PerformClick();
+        }
+
+        [Fact]
+        public void OpenControlPanelAndDoubleClickOpenTheAppWindow()
+        {
+            Click(0);
+            typeof(NotifyIcon).GetMethod("OnDoubleClick", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance)
+                .Invoke(_tray, new object[] { EventArgs.Empty });
+
+            Assert.True(AppFolder.Until(() => _app.Recorded.Split('\n').Length == 3), "recorded: " + _app.Recorded);
+            Assert.All(_app.Recorded.Trim().Split('\n'), line => Assert.Contains("--app=http://localhost:8088/ ", line));
+        }
+
+        // Debian's Mono cannot open a URL through the shell: it first tries the URL as a program
+        // path relative to the working folder, so a recorder at <app folder>/http:/localhost:8088/...
+        // catches the URL.
+        [Theory]
+        [InlineData(1, "http://localhost:8088/mobile")]
+        [InlineData(2, "http://localhost:8088/overlay?scene=score")]
+        public void MenuLinksOpenTheirPageInTheDefaultBrowser(int item, string url)
+        {
+            _app.Recorder(url);
+            Click(item);
+            Assert.True(AppFolder.Until(() => _app.Recorded.Contains(url)), "recorded: " + _app.Recorded);
+        }
+
+        [Fact]
+        public void ExitKillsTheEngineAndHidesTheTray()
+        {
+            AppFolder.Call("StartBackendServer", _app.Dir);
+            Assert.True(AppFolder.Until(AppFolder.PortOpen), "engine not started");
+
+            Click(4);
+            Assert.True(AppFolder.Until(() => !AppFolder.PortOpen(), 10), "engine still answers");
+            Assert.False(_tray.Visible);
         }
 
         [Fact]
