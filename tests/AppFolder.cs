@@ -70,7 +70,7 @@ namespace StreamStudioLight.Tests
             foreach (string proc in Directory.GetDirectories("/proc"))
             {
                 int id;
-                if (!int.TryParse(Path.GetFileName(proc), out id) || id == Process.GetCurrentProcess().Id) continue;
+                if (!int.TryParse(Path.GetFileName(proc), out id)) continue;
                 try
                 {
                     if (File.ReadAllText(Path.Combine(proc, "cmdline")).Contains(commandLinePart)) return id;

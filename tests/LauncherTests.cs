@@ -85,7 +85,7 @@ namespace StreamStudioLight.Tests
                 app.StartLauncher();
 
                 string box = null;
-                Assert.True(AppFolder.Until(() => (box = XDoTool("search --name '^Stream Studio Light$'")) != "", 40), "no message box");
+                Assert.True(AppFolder.Until(() => (box = XDoTool("search --name \"^Stream Studio Light$\"")) != "", 40), "no message box");
                 // The warning comes only after the wait for the port, the error box at once.
                 Assert.True(started.Elapsed.TotalSeconds >= 10, "a box came before the port wait ended");
                 XDoTool("key --window " + box.Split('\n')[0] + " Return");
@@ -127,7 +127,7 @@ namespace StreamStudioLight.Tests
 
         private static string XDoTool(string arguments)
         {
-            var psi = new ProcessStartInfo("sh", "-c \"xdotool " + arguments + "\"") { UseShellExecute = false, RedirectStandardOutput = true };
+            var psi = new ProcessStartInfo("xdotool", arguments) { UseShellExecute = false, RedirectStandardOutput = true };
             using (Process xdotool = Process.Start(psi))
             {
                 string output = xdotool.StandardOutput.ReadToEnd().Trim();
