@@ -1,7 +1,6 @@
 // Stand-in for the Stream Studio broadcast engine, which can't be had here: a plain HTTP server
 // on 127.0.0.1:8088 that answers the launcher's pages with a short page naming the page and the
 // query it was asked for. It has no scoring or overlay logic.
-using System;
 using System.Net;
 using System.Text;
 
@@ -22,8 +21,9 @@ namespace StreamEngine
                 HttpListenerContext context = listener.GetContext();
                 string page = PageName(context.Request.Url.AbsolutePath);
                 if (page == null) context.Response.StatusCode = 404;
-                string html = "<html><head><title>" + (page ?? "Not Found") + "</title></head><body><h1>"
-                    + (page ?? "Not Found") + "</h1><p>Query: " + WebUtility.HtmlEncode(context.Request.Url.Query) + "</p></body></html>";
+                page = page ?? "Not Found";
+                string html = "<html><head><title>" + page + "</title></head><body><h1>"
+                    + page + "</h1><p>Query: " + WebUtility.HtmlEncode(context.Request.Url.Query) + "</p></body></html>";
                 byte[] body = Encoding.UTF8.GetBytes(html);
                 context.Response.ContentType = "text/html; charset=utf-8";
                 context.Response.OutputStream.Write(body, 0, body.Length);
