@@ -14,7 +14,7 @@ namespace StreamStudioLight
         private static Process _engineProcess = null;
         private static NotifyIcon _trayIcon = null;
         /// <summary>
-        /// Port must match AppUrl and the tray menu URLs, which repeat 8088 literally.
+        /// Port must match AppUrl, which the tray menu URLs build on.
         /// </summary>
         private const int Port = 8088;
         private const string AppUrl = "http://localhost:8088/";
@@ -288,8 +288,8 @@ namespace StreamStudioLight
 
             ContextMenu contextMenu = new ContextMenu();
             contextMenu.MenuItems.Add("🚀 Open Control Panel", (s, e) => LaunchLightApp(baseDir));
-            contextMenu.MenuItems.Add("📱 Open Mobile Remote Scorer", (s, e) => OpenUrl("http://localhost:8088/mobile"));
-            contextMenu.MenuItems.Add("🎬 OBS Score Overlay Link", (s, e) => OpenUrl("http://localhost:8088/overlay?scene=score"));
+            contextMenu.MenuItems.Add("📱 Open Mobile Remote Scorer", (s, e) => OpenUrl(AppUrl + "mobile"));
+            contextMenu.MenuItems.Add("🎬 OBS Score Overlay Link", (s, e) => OpenUrl(AppUrl + "overlay?scene=score"));
             contextMenu.MenuItems.Add("-");
             contextMenu.MenuItems.Add("❌ Exit Stream Studio", (s, e) => CleanupAndExit());
 
