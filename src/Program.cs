@@ -88,8 +88,7 @@ namespace StreamStudioLight
                     var result = client.BeginConnect(host, port, null, null);
                     // A 200 ms timeout keeps each probe short. A refused connection completes
                     // quickly and then throws in EndConnect, which the catch turns into false.
-                    var success = result.AsyncWaitHandle.WaitOne(200);
-                    if (!success) return false;
+                    if (!result.AsyncWaitHandle.WaitOne(200)) return false;
                     client.EndConnect(result);
                     return true;
                 }
@@ -124,8 +123,7 @@ namespace StreamStudioLight
                 
                 string exePath = Path.Combine(targetDir, "stream-engine.exe");
 
-                Assembly asm = Assembly.GetExecutingAssembly();
-                using (var stream = asm.GetManifestResourceStream("stream-engine.exe"))
+                using (var stream = Assembly.GetExecutingAssembly().GetManifestResourceStream("stream-engine.exe"))
                 {
                     if (stream != null)
                     {
@@ -252,8 +250,7 @@ namespace StreamStudioLight
             // Try extracting custom favicon from embedded resources
             try
             {
-                Assembly asm = Assembly.GetExecutingAssembly();
-                using (var stream = asm.GetManifestResourceStream("favicon.ico"))
+                using (var stream = Assembly.GetExecutingAssembly().GetManifestResourceStream("favicon.ico"))
                 {
                     if (stream != null)
                     {
@@ -385,8 +382,7 @@ namespace StreamStudioLight
                 }
 
                 // Also clean up any other leftover stream-engine processes
-                Process[] processes = Process.GetProcessesByName("stream-engine");
-                foreach (var proc in processes)
+                foreach (var proc in Process.GetProcessesByName("stream-engine"))
                 {
                     try { proc.Kill(); } catch { }
                 }
