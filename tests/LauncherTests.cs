@@ -7,7 +7,7 @@ using Xunit;
 
 namespace StreamStudioLight.Tests
 {
-    /// <summary>The launcher as built, started as a process: J1, J2, J3 and J8.</summary>
+    /// <summary>The launcher as built, started as a process: start, engine choice, no engine and engine exit.</summary>
     public class LauncherTests
     {
         private const string AppArgument = "--app=http://localhost:8088/";

@@ -6,7 +6,7 @@ using Xunit;
 
 namespace StreamStudioLight.Tests
 {
-    /// <summary>The tray as SetupTrayIcon builds it, driven in-process: J4 to J7 and J9.</summary>
+    /// <summary>The tray as SetupTrayIcon builds it, driven in-process: its menu, double-click and icon.</summary>
     public class TrayTests : IDisposable
     {
         private readonly AppFolder _app = new AppFolder();
